@@ -132,9 +132,9 @@ namespace CapTouchServiceTool
                 System.Drawing.Color.White // OFFマップが白なので 誤判断防止としてOFFマップも探させる為のダミー
             };
 
-            // Nothing is redrawn unless GetNoCalib(2) reports None. The current picture stays as
-            // it is.
-            if (Map.GetNoCalib(2) != SerialCommunication.ReceiveState.None)
+            // Nothing is redrawn unless GetNoCalib(2) brought both frames. The current picture
+            // stays as it is.
+            if (Map.GetNoCalib(2) != 2)
                 return false;
 
             if (!Map.img[0].SensorMapReady || !Map.img[1].SensorMapReady)
