@@ -145,6 +145,7 @@ namespace BigPad2_LANUpdater
             // The search runs on the UI thread, so the form does not respond until it ends.
             Cursor.Current = Cursors.WaitCursor;
             PNSeriesMonitorSearch PNsearch = new PNSeriesMonitorSearch();
+            PNsearch.searchAddress = mysetting.searchAddress;
             List<monitorInfo> monitorinfolist = new List<monitorInfo>();
             PNsearch.doSearch();
             if (PNsearch.iplist.Count > 0)

@@ -268,11 +268,12 @@ namespace BigPad2_LANUpdater {
     }
 
     /// <summary>
-    /// Finds displays by UDP broadcast to port 5006. iplist and dplist grow with every call and are
-    /// never cleared.
+    /// Finds displays by a UDP request to port 5006 at searchAddress, the broadcast address unless
+    /// set. iplist and dplist grow with every call and are never cleared.
     /// </summary>
     internal class PNSeriesMonitorSearch {
         int port = 5006;
+        public string searchAddress = "255.255.255.255";
 
         public List<string> iplist = new List<string>();
         public List<UInt16> dplist = new List<UInt16>();
@@ -284,7 +285,7 @@ namespace BigPad2_LANUpdater {
                 byte[] txbuf = { 0x01, 0x87, 0x00, 0x00 };
 
                 udpclient = new UdpClient();
-                IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, port);
+                IPEndPoint ep = new IPEndPoint(IPAddress.Parse(searchAddress), port);
                 udpclient.Send(txbuf, txbuf.Length, ep);
 
                 // Waits up to 20 × 100 ms = 2 s for the first reply, then only takes replies

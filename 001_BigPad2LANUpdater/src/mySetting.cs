@@ -14,6 +14,7 @@ namespace BigPad2_LANUpdater
         public string manifestPath { get; set; }
         public string settingfilename { get; set; }
         public ushort telnetPort { get; set; }
+        public string searchAddress { get; set; }
         public mySetting()
         {
             ipaddress = "192.168.150.2";
@@ -22,6 +23,7 @@ namespace BigPad2_LANUpdater
             // plus the fixed file name.
             settingfilename = Path.GetDirectoryName(settingfilename = Assembly.GetExecutingAssembly().Location) + "\\BigPad2_LANUpdater.ini";
             telnetPort = 10008;
+            searchAddress = "255.255.255.255";
         }
         public bool saveToFile()
         {
@@ -51,12 +53,13 @@ namespace BigPad2_LANUpdater
                 {
                     using (FileStream fs = new FileStream(settingfilename, FileMode.Open))
                     {
-                        // Only the address, manifest path and port are copied. settingfilename
-                        // keeps the value computed in the constructor.
+                        // Only the address, manifest path, port and search address are copied.
+                        // settingfilename keeps the value computed in the constructor.
                         mySetting temp = (mySetting)sioXml.Deserialize(fs);
                         ipaddress = temp.ipaddress;
                         manifestPath = temp.manifestPath;
                         telnetPort = temp.telnetPort;
+                        searchAddress = temp.searchAddress;
                     }
                 }
                 else
