@@ -95,12 +95,20 @@ static void put32(unsigned char *p, unsigned int v)
 	p[0] = v; p[1] = v >> 8; p[2] = v >> 16; p[3] = v >> 24;
 }
 
+/* The scan's axes: X lines (AFE 1 and 2) or Y lines (AFE 0) as Sense, the other as Drive. */
+static void axes(int *sense, int *drive)
+{
+	int xs = afe(1) + afe(2), ys = afe(0);
+	*sense = swapped ? ys : xs;
+	*drive = swapped ? xs : ys;
+}
+
 /* The DC dump: Drive x Sense values in sense-major order, 24 to a report from offset 8. */
 static void dump(void)
 {
-	int xs = afe(1) + afe(2), ys = afe(0);
-	int sense = swapped ? ys : xs, drive = swapped ? xs : ys;
-	int count = sense * drive, i, k;
+	int sense, drive, count, i, k;
+	axes(&sense, &drive);
+	count = sense * drive;
 	for (i = 0; i < count; i += 24) {
 		unsigned char *r = reply();
 		int n = count - i < 24 ? count - i : 24;
@@ -139,12 +147,13 @@ static void request(const unsigned char *q)
 		} else if (q[4] == 0xF3) {
 			put32(r + 7, 5);
 		} else if (q[4] == 0x47) { /* scan control */
-			int xs = afe(1) + afe(2), ys = afe(0);
+			int sense, drive;
 			if (q[8] == 0x01)
 				swapped = !swapped;
+			axes(&sense, &drive);
 			r[7] = q[8]; r[8] = 0x01;
-			r[13] = swapped ? ys : xs;
-			r[14] = swapped ? xs : ys;
+			r[13] = sense;
+			r[14] = drive;
 		}
 	} else if (q[0] == 0x06 && q[1] == 0x03) { /* register read; 0 is a good calibration status */
 		r = reply();
