@@ -1,5 +1,11 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using BigPad2_LANUpdater;
 using Xunit;
 
@@ -15,15 +21,59 @@ public class SearchTests
         Assert.Equal(new[] { "127.0.0.1" }, search.iplist);
         Assert.Equal(new[] { (ushort)port }, search.dplist);
 
-        // Form1 then asks each display for the dialog's columns; replies keep the read buffer's
-        // zero padding.
+        // Form1 then asks each display for the dialog's columns.
         PNCommunicateLAN lan = new PNCommunicateLAN();
         lan.ipaddr = search.iplist[0];
         lan.port = search.dplist[0];
-        Assert.Equal("STANDIN-80", lan.getMonitorname().TrimEnd('\0'));
-        Assert.Equal("SN0000001", lan.getSerialNumber().TrimEnd('\0'));
-        Assert.Matches(new Regex("^[0-9A-F]{4}$"), lan.getFirmwareVersion().TrimEnd('\0'));
+        Assert.Equal("STANDIN-80", lan.getMonitorname());
+        Assert.Equal("SN0000001", lan.getSerialNumber());
+        Assert.Matches(new Regex("^[0-9A-F]{4}$"), lan.getFirmwareVersion());
         Assert.Equal("", lan.getPackageVersion());
+    }
+
+    [Fact]
+    public void QueriesLogInWithThePasswordAndWaitForTheWholeReply()
+    {
+        // A display that keeps the lines it gets and answers late, in two pieces.
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        List<string> lines = new List<string>();
+        Thread display = new Thread(() =>
+        {
+            try
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream ns = client.GetStream();
+                    StreamReader reader = new StreamReader(ns, Encoding.ASCII);
+                    Action<string> send = text => ns.Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
+                    send("Login:");
+                    lines.Add(reader.ReadLine());
+                    send("Password:");
+                    lines.Add(reader.ReadLine());
+                    send("OK\r\n");
+                    lines.Add(reader.ReadLine());
+                    Thread.Sleep(300);
+                    send("STANDIN-");
+                    Thread.Sleep(300);
+                    send("80 000\r\n");
+                }
+            }
+            catch (IOException)
+            {
+            }
+        });
+        display.IsBackground = true;
+        display.Start();
+        PNCommunicateLAN lan = new PNCommunicateLAN();
+        lan.ipaddr = "127.0.0.1";
+        lan.port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        lan.username = "user";
+        lan.password = "secret";
+        Assert.Equal("STANDIN-80", lan.getMonitorname());
+        Assert.True(display.Join(10000));
+        listener.Stop();
+        Assert.Equal(new[] { "user", "secret", "INF1????" }, lines);
     }
 
     [Fact]

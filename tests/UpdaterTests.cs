@@ -171,6 +171,28 @@ public class UpdaterTests
     }
 
     [Fact]
+    public void HexLoadersStopAtALineWithAWrongChecksum()
+    {
+        // The last data line's checksum should be CE.
+        string folder = Folder();
+        string file = Path.Combine(folder, "part.hex");
+        File.WriteAllText(file, ":0200000400807A\r\n:0400000001020304F2\r\n:040010000A0B0C0DBE\r\n:0400140005060708CF\r\n:00000001FF\r\n");
+        dataprocHex hex = new dataprocHex();
+        hex.filepath = file;
+        hex.loadFirmware(false);
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }, hex.firmdatalist[0].data.Take(4));
+        Assert.Equal(new byte[] { 10, 11, 12, 13, 0xFF, 0xFF, 0xFF, 0xFF }, hex.firmdatalist[0].data.Skip(0x10).Take(8));
+
+        dataprocMultiLineHex multi = new dataprocMultiLineHex();
+        multi.filepath = file;
+        multi.loadFirmware(false);
+        Assert.Equal(0x800000, multi.firmdatalist[0].addr);
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }, multi.firmdatalist[0].data);
+        Assert.All(multi.firmdatalist, r => Assert.DoesNotContain((byte)5, r.data));
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
     public void BinLoaderCutsBlocksAndCapsTheTpconFile()
     {
         string folder = Folder();

@@ -147,6 +147,8 @@ namespace BigPad2_LANUpdater
             PNSeriesMonitorSearch PNsearch = new PNSeriesMonitorSearch();
             PNsearch.searchAddress = mysetting.searchAddress;
             List<monitorInfo> monitorinfolist = new List<monitorInfo>();
+            // The port of each listed monitor, by its index in monitorinfolist.
+            List<UInt16> portlist = new List<UInt16>();
             PNsearch.doSearch();
             if (PNsearch.iplist.Count > 0)
             {
@@ -160,6 +162,7 @@ namespace BigPad2_LANUpdater
                     try{
                         monitorInfo minfo = new monitorInfo(v.value, PNLAN.getMonitorname(), PNLAN.getSerialNumber(), PNLAN.getPackageVersion(), PNLAN.getFirmwareVersion());
                         monitorinfolist.Add(minfo);
+                        portlist.Add(PNsearch.dplist[v.index]);
                         // With 3 monitors this gives 33, 66, 100; a monitor whose query throws is
                         // skipped without advancing the bar.
                         progressbar_firmprogress.Value = (v.index + 1) * 100 / PNsearch.iplist.Count;
@@ -173,7 +176,7 @@ namespace BigPad2_LANUpdater
                     {
                         ipaddressList.ShowDialog(this);
                         textbox_ipaddr.Text = ipaddressList.getIpAddress();
-                        textbox_port.Text = PNsearch.dplist[ipaddressList.index].ToString();
+                        textbox_port.Text = portlist[ipaddressList.index].ToString();
                     }
                 }
             }

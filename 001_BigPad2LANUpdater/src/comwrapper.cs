@@ -80,7 +80,7 @@ namespace BigPad2_LANUpdater
         }
         public void disconnect()
         {
-            if ((tcpc != null) && (tcpc.Client != null) && (tcpc.Connected))
+            if ((tcpc != null) && (tcpc.Client != null))
             {
                 tcpc.Close();
             }

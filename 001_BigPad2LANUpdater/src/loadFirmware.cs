@@ -260,7 +260,7 @@ namespace BigPad2_LANUpdater
                         parseIntelHex(line, ref addr, ref type, ref len, ref data);//解析一行讯息
                         if (type == 4)//扩展线性地址
                         {
-                            hi_word_addr = (Int16)((data[0] << 16) + (data[1]));
+                            hi_word_addr = (Int16)((data[0] << 8) + (data[1]));
                             continue;
                         }
                         if (type != 0) continue;//不是数据就忽略
@@ -284,8 +284,8 @@ namespace BigPad2_LANUpdater
 
         /// <summary>
         /// Splits one ":LLAAAATT...CC" line into length, two address bytes, type and data through
-        /// the ref arguments. Throws if the leading ':' is missing or the line is shorter than its
-        /// length field says.
+        /// the ref arguments. Throws if the leading ':' is missing, the line is shorter than its
+        /// length field says or its checksum does not match.
         /// </summary>
         private static void parseIntelHex(string line, ref byte[] addr, ref byte type, ref byte len, ref byte[] data)//这个是解析Intel hex
         {
@@ -309,6 +309,8 @@ namespace BigPad2_LANUpdater
                 pos += 2;
             }
             byte cs = (byte)int.Parse(line.Substring(pos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
+            // A valid line has its bytes and the checksum adding to 0 modulo 256.
+            if ((byte)(sum + cs) != 0) throw new System.Exception("Checksum error");
         }
     }
 
@@ -444,6 +446,8 @@ namespace BigPad2_LANUpdater
                 pos += 2;
             }
             byte cs = (byte)int.Parse(line.Substring(pos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
+            // A valid line has its bytes and the checksum adding to 0 modulo 256.
+            if ((byte)(sum + cs) != 0) throw new System.Exception("Checksum error");
         }
     }
 

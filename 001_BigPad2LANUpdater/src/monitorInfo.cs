@@ -137,12 +137,12 @@ namespace BigPad2_LANUpdater {
             string ret = "";
 
             try {
-                TcpClient cln = new TcpClient();
-
-                login(cln);
-                ret = sendcommand(cln, cmd);
-                // Not reached if sendcommand throws; in that case the client is not closed here.
-                logout(cln);
+                // The using block closes the client also when login or sendcommand throws.
+                using (TcpClient cln = new TcpClient()) {
+                    login(cln);
+                    ret = sendcommand(cln, cmd);
+                    logout(cln);
+                }
             }
             catch {
                 // nop
@@ -200,8 +200,7 @@ namespace BigPad2_LANUpdater {
             ns.Read(buf, 0, buf.Length);
             tmpstr = Encoding.GetEncoding("ASCII").GetString(buf);
             if (tmpstr.Contains("Password:")) {
-                // The reply to the "Password:" prompt is built from username, not password.
-                data = Encoding.GetEncoding("ASCII").GetBytes(username + "\r\n");
+                data = Encoding.GetEncoding("ASCII").GetBytes(password + "\r\n");
                 ns.Write(data, 0, data.Length);
             }
             else {
@@ -222,8 +221,8 @@ namespace BigPad2_LANUpdater {
         }
 
         /// <summary>
-        /// Reads the reply by polling DataAvailable after a fixed 100 ms wait. A reply that arrives
-        /// later, or in a gap between reads, is cut short without any error.
+        /// Reads the reply until it ends with CRLF, however late or split it arrives; a reply that
+        /// does not end within 10 s throws.
         /// </summary>
         private string sendcommand(TcpClient client, string command) {
             string commandResult = "";
@@ -242,13 +241,14 @@ namespace BigPad2_LANUpdater {
             data = Encoding.GetEncoding("ASCII").GetBytes(command + "\r\n");
             ns.Write(data, 0, data.Length);
             Thread.Sleep(100);
-            while (ns.DataAvailable == true) {
+            ns.ReadTimeout = 10000;
+            int len;
+            do {
                 data = new byte[1024];
-                ns.Read(data, 0, data.Length);
-                // Each chunk decodes all 1024 bytes, so unfilled bytes add zero characters to the
-                // result.
-                commandResult = commandResult + Encoding.GetEncoding("ASCII").GetString(data);
-            }
+                len = ns.Read(data, 0, data.Length);
+                // Only the bytes read are decoded.
+                commandResult = commandResult + Encoding.GetEncoding("ASCII").GetString(data, 0, len);
+            } while (len > 0 && !commandResult.EndsWith("\r\n"));
             // Removes status tokens shaped like a space, three digits and CRLF, e.g. " 000\r\n",
             // leaving only the payload.
             commandResult = System.Text.RegularExpressions.Regex.Replace(commandResult, " \\d\\d\\d\\r\\n", "");
