@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
 using System.Linq;
 using SensorCheck;
 using Xunit;
@@ -77,6 +79,23 @@ public class SensorCheckTests
         Assert.Equal(new[] { "X0" }, check.UDimg.ShortList);
         Assert.Equal(4, check.LRimg.Width);
         Assert.True(check.LRimg.DataDirection);
+    }
+
+    [Fact]
+    public void MakeImageHasATileForEveryFrameAndBothMergedImages()
+    {
+        // Two X frames and one Y frame: the bottom row holds three tiles.
+        SensorImage[] frames = { XFrame(10, 20, 20, 0), XFrame(90, 30, 20, 0), YFrame(20, 20) };
+        Check check = new Check();
+        Assert.True(check.Set(frames));
+        string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
+        Assert.True(check.MakeImage(frames, file));
+        using (Bitmap bmp = new Bitmap(file))
+        {
+            Assert.Equal(new[] { 12, 4 }, new[] { bmp.Width, bmp.Height });
+            Assert.Equal(check.UDimg.ColorMap[0, 0].ToArgb(), bmp.GetPixel(8, 2).ToArgb());
+        }
+        File.Delete(file);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using SerialCommunication;
 using Xunit;
 
@@ -12,7 +13,7 @@ public class HidTest
 {
     public HidTest()
     {
-        foreach (string name in new[] { "HIDSTUB_DEVICES", "HIDSTUB_AFE", "HIDSTUB_OPEN", "HIDSTUB_SHORT" })
+        foreach (string name in new[] { "HIDSTUB_DEVICES", "HIDSTUB_AFE", "HIDSTUB_OPEN", "HIDSTUB_SHORT", "HIDSTUB_DUMPSTOP" })
         {
             Environment.SetEnvironmentVariable(name, null);
         }
@@ -70,6 +71,25 @@ public class SerialCommunicationTests : HidTest
             Assert.Equal(img.DataDirection ? new string[0] : new[] { "X3" }, img.OpenList);
             Assert.Equal(img.DataDirection ? new[] { "Y7" } : new string[0], img.ShortList);
         }
+    }
+
+    [Fact]
+    public void GetCountsOnlyTheFramesItRead()
+    {
+        // The panel stops answering in the middle of every dump.
+        Environment.SetEnvironmentVariable("HIDSTUB_DUMPSTOP", "3");
+        GetMap map = new GetMap(0x04DD, 0x98CA);
+        int got = -1;
+        Thread capture = new Thread(() => got = map.GetNoCalib(2));
+        capture.IsBackground = true;
+        capture.Start();
+        Assert.True(capture.Join(30000));
+        Assert.Equal(0, got);
+
+        // No device opens.
+        Environment.SetEnvironmentVariable("HIDSTUB_DEVICES", "none");
+        Assert.Equal(0, map.Get(2));
+        Assert.Equal(0, map.GetNoCalib(2));
     }
 
     [Fact]

@@ -12,6 +12,7 @@
  *                    X lines the other two together
  *   HIDSTUB_OPEN     lines that read 0, e.g. X0,X1,Y7
  *   HIDSTUB_SHORT    lines that read far above ThreshShort, e.g. X40
+ *   HIDSTUB_DUMPSTOP the number of reports after which a DC dump stops answering (default: none)
  * Build: gcc -shared -fPIC -o libhidstub.so hidstub.c
  */
 #include <stdio.h>
@@ -103,15 +104,18 @@ static void axes(int *sense, int *drive)
 	*drive = swapped ? xs : ys;
 }
 
-/* The DC dump: Drive x Sense values in sense-major order, 24 to a report from offset 8. */
+/* The DC dump: Drive x Sense values in sense-major order, 26 to a report from offset 8. */
 static void dump(void)
 {
+	const char *stop = getenv("HIDSTUB_DUMPSTOP");
 	int sense, drive, count, i, k;
 	axes(&sense, &drive);
 	count = sense * drive;
-	for (i = 0; i < count; i += 24) {
+	if (stop != NULL && atoi(stop) * 26 < count)
+		count = atoi(stop) * 26;
+	for (i = 0; i < count; i += 26) {
 		unsigned char *r = reply();
-		int n = count - i < 24 ? count - i : 24;
+		int n = count - i < 26 ? count - i : 26;
 		r[0] = 0x05; r[1] = 0x01; r[3] = 0x48; r[4] = 0x00;
 		r[5] = n * 2 + 4;
 		put32(r + 7, 8 + i);

@@ -273,7 +273,13 @@ namespace CapTouchServiceTool
             {
                 log = new ServiceLog();
             }
-            GetSaveFileDialog(out log.FileName,log.GetDate());
+            // Cancel in the dialog ends the check before anything is written.
+            if (GetSaveFileDialog(out log.FileName,log.GetDate()) != true)
+            {
+                CheckButton.Foreground = saveColor;
+                CheckButton.Content = saveString;
+                return;
+            }
             log.Open();
             if (log.IsReady==false)
             {

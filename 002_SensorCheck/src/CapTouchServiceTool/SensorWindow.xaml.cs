@@ -217,7 +217,8 @@ namespace CapTouchServiceTool
             ServiceLog LTdata = new ServiceLog();
 
             // SFDで名前とパスを一緒に返してくれるんだね(^^ゞ
-            GetSaveFileDialog(out LTdata.FileName, LTdata.GetDate());
+            if (GetSaveFileDialog(out LTdata.FileName, LTdata.GetDate()) != true)
+                return;
 
             LTdata.Open();
 
@@ -279,7 +280,8 @@ namespace CapTouchServiceTool
             int d2 = 0;
 
             if (Map != null && Map.img != null &&
-                Map.img[0].SensorMapReady && Map.img[1].SensorMapReady)
+                Map.img[0].SensorMapReady && Map.img[1].SensorMapReady &&
+                ConvPt.X >= 0 && ConvPt.Y >= 0)
             {
                 if (ConvPt.X <= Map.img[0].Width - 1 && ConvPt.Y <= Map.img[0].Height - 1)
                     d1 = Map.img[0].SensorMap[(int)ConvPt.X, (int)ConvPt.Y];

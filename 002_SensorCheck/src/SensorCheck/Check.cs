@@ -176,20 +176,19 @@ namespace SensorCheck
             }
         }
 
-        public void MakeList(SensorImage[] data, string fileName, Dictionary<string, string> BoardTable, Dictionary<string, string> ConnectTable, Dictionary<string, int> RangeTable)
+        public bool MakeList(SensorImage[] data, string fileName, Dictionary<string, string> BoardTable, Dictionary<string, string> ConnectTable, Dictionary<string, int> RangeTable)
         {
             MakeList(BoardTable, ConnectTable, RangeTable);
 
-            MakeImage(data, fileName);
+            return MakeImage(data, fileName);
         }
 
         /// <summary>
         /// Lays out the image as two rows of tiles: direction-true scans on the top row and
         /// direction-false scans on the bottom row, each followed by its merged image. The width
-        /// allows for half the scan count plus one tile, so the layout assumes the scans are split
-        /// evenly between the directions.
+        /// allows for the longer row plus one tile. Returns false when the image is not written.
         /// </summary>
-        public void MakeImage(SensorImage[] data, string fileName)
+        public bool MakeImage(SensorImage[] data, string fileName)
         {
             int xoff, yoff;
             int yU = 0;
@@ -197,7 +196,8 @@ namespace SensorCheck
             int data_length = data.Length;
             int width = LRimg.Width;
             int height = UDimg.Height;
-            int total_width = width * ((data_length >> 1) + 1);
+            int directionTrue = data.Count(d => d.DataDirection);
+            int total_width = width * (Math.Max(directionTrue, data_length - directionTrue) + 1);
             int total_height = height << 1;
             ImageFormat Form = ImageFormat.Bmp;
             SetImageFormat(fileName, ref Form);
@@ -249,7 +249,13 @@ namespace SensorCheck
             }
             catch (Exception)
             {
+                return false;
             }
+            finally
+            {
+                bmp.Dispose();
+            }
+            return true;
         }
 
 

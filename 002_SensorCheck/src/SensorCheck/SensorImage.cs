@@ -228,6 +228,10 @@ namespace SensorCheck
                 {
                     Console.WriteLine("Error : " + exception);
                 }
+                finally
+                {
+                    bmp.Dispose();
+                }
             }
         }
 

@@ -179,7 +179,7 @@ namespace SerialCommunication
 				byte Offset = InputReport[4];
 				byte ErrorCode = InputReport[5];
 
-				if ((Group == 0x47) && (Offset == 0x00))
+				if ((Group == 0x06) && (Offset == 0x00))
 				{
 				}
 				else
@@ -297,8 +297,9 @@ namespace SerialCommunication
 			DumpScanControl();
 
 			uint Count = (uint)Drive*(uint)Sense;
-			// The number of reports expected, rounded up: 160 values give (160+23)/24 = 7.
-			uint CountP = (Count+24-1)/24;
+			// The number of reports expected, 26 values (52 bytes) each, rounded up: 160 values
+			// give (160+25)/26 = 7.
+			uint CountP = (Count+26-1)/26;
 			if (Count == 0 || CountP == 0)
 			{
 				return false;
@@ -345,8 +346,10 @@ namespace SerialCommunication
 
 			bool Done = false;
 			int RepCnt = 0;
-			// Reports that do not match are skipped and reading continues, so the loop ends only
-			// once the data reaches Count*2 bytes.
+			uint Skipped = 0;
+			// Reports that do not match are skipped and reading continues until the data reaches
+			// Count*2 bytes. A failed read, or more skipped reports than expected ones, fails the
+			// dump.
 			while (!Done)
 			{
 				ret = ctrl.InputTarget(ref InputReport);
@@ -363,7 +366,11 @@ namespace SerialCommunication
 					RepCnt ++;
 					System.Diagnostics.Debug.Assert(DataLen == 52);
 					Array.Copy(InputReport, 11, DAT, IOffset, DataLen);
-				}					
+				}
+				else if (!ret || (++Skipped > CountP))
+				{
+					return false;
+				}
 			}
 			// A count other than the expected number of reports fails the whole dump, even when
 			// DAT is full.
@@ -631,6 +638,7 @@ namespace SerialCommunication
 						{
 							SetSystemState("ACTIVE", false, 100);
 							Wait(100);
+							ctrl.closeTarget();
 							return Done;
 						}
 					}
@@ -651,9 +659,8 @@ namespace SerialCommunication
 					Wait(100);
 				}
 			}
-			// Reaching here returns num even if some frames were skipped because the device did
-			// not open.
-			return num;
+			// Frames skipped because the device did not open are not counted.
+			return Done;
 		}
 		/// <summary>
 		/// The same as Get, but without forcing a calibration.
@@ -690,6 +697,7 @@ namespace SerialCommunication
 						{
 							SetSystemState("ACTIVE", false, 100);
 							Wait(100);
+							ctrl.closeTarget();
 							return Done;
 						}
 					}
@@ -706,7 +714,7 @@ namespace SerialCommunication
 					Wait(100);
 				}
 			}
-			return num;
+			return Done;
 		}
 		public static void Main()
 		{

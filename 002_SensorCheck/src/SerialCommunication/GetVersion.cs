@@ -264,6 +264,7 @@ namespace SerialCommunication
             SetSystemState("SLEEP", false, 100);
             bool result;
             result = GetARMVersion();
+            DBEReadEnable = result;
             SetSystemState("ACTIVE", false, 100);
 
             return result;
@@ -473,11 +474,11 @@ namespace SerialCommunication
             if (isBigpad2())
             {
                 AFENum = new byte[3];
-                // The loop keeps only the last result, so the return value reflects AFE 2 alone;
-                // an earlier failure is hidden as long as the last read succeeds.
+                // Every front end is read; the result is true only if all three reads succeed.
+                ret = true;
                 for (int i = 0; i <= 2; i++)
                 {
-                    ret = GetAFESenseLine(i, ref AFENum[i]);
+                    ret &= GetAFESenseLine(i, ref AFENum[i]);
                 }
             }
             else
