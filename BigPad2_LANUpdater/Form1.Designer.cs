@@ -55,7 +55,7 @@ namespace BigPad2_LANUpdater
             this.button_start.TabIndex = 0;
             this.button_start.Text = "Start";
             this.button_start.UseVisualStyleBackColor = true;
-            this.button_start.Click += new System.EventHandler(this.button1_Click);
+            this.button_start.Click += new System.EventHandler(this.button_start_Click);
             // 
             // textbox_ipaddr
             // 
@@ -118,7 +118,7 @@ namespace BigPad2_LANUpdater
             this.progressbar_firmprogress.RightToLeftLayout = true;
             this.progressbar_firmprogress.Size = new System.Drawing.Size(210, 16);
             this.progressbar_firmprogress.Step = 100;
-            this.progressbar_firmprogress.Click += new System.EventHandler(this.toolStripProgressBar1_Click);
+            this.progressbar_firmprogress.Click += new System.EventHandler(this.progressbar_firmprogress_Click);
             // 
             // button_searchmonitor
             // 

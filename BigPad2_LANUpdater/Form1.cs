@@ -31,7 +31,7 @@ namespace BigPad2_LANUpdater
             }
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void button_start_Click(object sender, EventArgs e)
         {
             UpdateProc();
         }
@@ -72,7 +72,7 @@ namespace BigPad2_LANUpdater
             textbox_ipaddr.Enabled = onoff;
             textbox_port.Enabled = onoff;
         }
-        private void toolStripProgressBar1_Click(object sender, EventArgs e)
+        private void progressbar_firmprogress_Click(object sender, EventArgs e)
         {
 
         }

@@ -43,13 +43,13 @@ namespace CapTouchServiceTool
         private SensorCheck.GetMapParam CommonParam;
 
         //Windows handle
-        const int WM_DEVICECHANGED = 0x00000219/*537*/;
+        const int WM_DEVICECHANGE = 0x00000219/*537*/;
 
-        //Main window
-        private int TimerLeft;
-        private int TimerTop;
-        private int TimerWidth;
-        private int TimerHeight;
+        //Screen of the main window
+        private int ScreenLeft;
+        private int ScreenTop;
+        private int ScreenWidth;
+        private int ScreenHeight;
 
         //----- event define member -----
         public string USBConnectInfo
@@ -152,7 +152,7 @@ namespace CapTouchServiceTool
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            if (msg == WM_DEVICECHANGED)
+            if (msg == WM_DEVICECHANGE)
             {
                 // Every device-change message reruns setup and target selection and refreshes the
                 // buttons and label.
@@ -334,7 +334,7 @@ namespace CapTouchServiceTool
             map.SetParam(CommonParam);
             // ShowDialog blocks, so the config is set to 2 only after the sensor window closes.
             map.LPCSetConfig(0); 
-            SensorWindow sensor = new SensorWindow(TimerLeft,TimerTop,TimerWidth,TimerHeight,map);
+            SensorWindow sensor = new SensorWindow(ScreenLeft,ScreenTop,ScreenWidth,ScreenHeight,map);
             sensor.ShowDialog();
             map.LPCSetConfig(2);
         }
@@ -503,8 +503,8 @@ namespace CapTouchServiceTool
         {
             // These are reset first so that, if the window's top-left lies on no screen, the
             // sensor window gets zeros instead of stale bounds.
-            TimerLeft=TimerTop=0;
-            TimerWidth=TimerHeight=0;
+            ScreenLeft=ScreenTop=0;
+            ScreenWidth=ScreenHeight=0;
             foreach(var screen in System.Windows.Forms.Screen.AllScreens)
             {
                 var bounds = screen.Bounds;
@@ -513,10 +513,10 @@ namespace CapTouchServiceTool
                 if ((bounds.X <= TopWindow.Left && TopWindow.Left < bounds.X + bounds.Width) &&
                     (bounds.Y <= TopWindow.Top && TopWindow.Top < bounds.Y + bounds.Height))
                 {
-                    TimerLeft = bounds.X;
-                    TimerTop = bounds.Y;
-                    TimerWidth = bounds.Width;
-                    TimerHeight = bounds.Height;
+                    ScreenLeft = bounds.X;
+                    ScreenTop = bounds.Y;
+                    ScreenWidth = bounds.Width;
+                    ScreenHeight = bounds.Height;
                 }
             }
         }

@@ -214,32 +214,32 @@ namespace CapTouchServiceTool
 
         private void SaveLogFile()
         {
-            ServiceLog LTdata = new ServiceLog();
+            ServiceLog log = new ServiceLog();
 
             // SFDで名前とパスを一緒に返してくれるんだね(^^ゞ
-            if (GetSaveFileDialog(out LTdata.FileName, LTdata.GetDate()) != true)
+            if (GetSaveFileDialog(out log.FileName, log.GetDate()) != true)
                 return;
 
-            LTdata.Open();
+            log.Open();
 
-            if (!LTdata.IsReady)
+            if (!log.IsReady)
             {
-                MessageBox.Show("[Error] Can't Create log file\n[ " + LTdata.FileName + " ]");
+                MessageBox.Show("[Error] Can't Create log file\n[ " + log.FileName + " ]");
                 return;
             }
 
-            LTdata.WriteLine("[Dump] Start  : " + LTdata.GetDate());
+            log.WriteLine("[Dump] Start  : " + log.GetDate());
 
-            LTdata.WriteLine("[Sensor details]");
+            log.WriteLine("[Sensor details]");
 
             for (int i = 0; i < Map.img.Length; i++)
             {
-                LTdata.WriteMap(i, Map.img[i]);
+                log.WriteMap(i, Map.img[i]);
             }
 
-            LTdata.WriteLine("[Dump] Finish : " + LTdata.GetDate());
+            log.WriteLine("[Dump] Finish : " + log.GetDate());
 
-            LTdata.Close();
+            log.Close();
         }
 
         private bool? GetSaveFileDialog(out string fileName, DateTime time)
@@ -256,9 +256,9 @@ namespace CapTouchServiceTool
             sfd.Filter = "log file|*.log|text file|*.txt|all files|*.*";
             sfd.OverwritePrompt = true;
 
-            bool? temp = sfd.ShowDialog();
+            bool? result = sfd.ShowDialog();
             fileName = sfd.FileName;
-            return temp;
+            return result;
         }
 
         private void SensorWnd_MouseMove(object sender, MouseEventArgs e)

@@ -9,7 +9,7 @@ using SetupFile;
 using Xunit;
 
 /// <summary>
-/// The Check job as MainWindow joins it, outside WPF, on the touch-controller stand-in.
+/// The check as MainWindow runs it, outside WPF, on the touch-controller stand-in.
 /// </summary>
 public class ServiceToolTests : HidTest
 {
