@@ -42,8 +42,7 @@ namespace BigPad2_LANUpdater
             // is running.
             change_button_state(false);
             listBox_output.Items.Clear();
-            Updater updater = null;
-            updater = new Updater();
+            Updater updater = new Updater();
             ushort port = getPort(textbox_port.Text);
             updater.updatesetting(ipaddr, textbox_hexfile.Text, port);
             updater.output_log = write_output_textbox;

@@ -112,7 +112,7 @@ namespace BigPad2_LANUpdater
                             if (word.Length == 2)
                             {
                                 // Little-endian: bytes 0x34 0x12 give length 0x1234.
-                                len = (int)word[0] | (int)word[1] << 8;
+                                len = word[0] | word[1] << 8;
                             }
                             else
                             {
@@ -141,7 +141,7 @@ namespace BigPad2_LANUpdater
                             byte sum;
                             if (word.Length == 1)
                             {
-                                sum = (byte)word[0];
+                                sum = word[0];
                             }
                             else
                             {
@@ -354,7 +354,7 @@ namespace BigPad2_LANUpdater
                             {
                                 // Type 4 sets the upper 16 address bits: data 0x08 0x00 gives base
                                 // 0x08000000.
-                                ExtendLinearAddr = (long)((data[0] << 8) + (data[1]));
+                                ExtendLinearAddr = (data[0] << 8) + (data[1]);
                                 ExtendLinearAddr <<= 16;
                                 continue;
                             }
@@ -362,7 +362,7 @@ namespace BigPad2_LANUpdater
                             {
                                 // Type 2 gives a segment base times 16: data 0x10 0x00 gives base
                                 // 0x10000.
-                                ExtendLinearAddr = (long)((data[0] << 8) + (data[1]));
+                                ExtendLinearAddr = (data[0] << 8) + (data[1]);
                                 ExtendLinearAddr <<= 4;
                                 continue;
                             }

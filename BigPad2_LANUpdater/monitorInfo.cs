@@ -116,17 +116,11 @@ namespace BigPad2_LANUpdater {
         }
 
         public string getSerialNumber() {
-            string ret;
-
-            ret = sendCommand("SRNO????");
-            return ret;
+            return sendCommand("SRNO????");
         }
 
         public string getMonitorname() {
-            string ret;
-
-            ret = sendCommand("INF1????");
-            return ret;
+            return sendCommand("INF1????");
         }
 
         /// <summary>
@@ -151,9 +145,7 @@ namespace BigPad2_LANUpdater {
         }
 
         public string getPackageVersion() {
-            string ret = null;
-
-            ret = sendCommand("PKGV????");
+            string ret = sendCommand("PKGV????");
             // An empty reply from sendCommand compares as different from "ERR", so it is returned
             // unchanged as "".
             if (String.Compare(ret, 0, "ERR", 0, 3) == 0) {
@@ -163,10 +155,7 @@ namespace BigPad2_LANUpdater {
         }
 
         public string getFirmwareVersion() {
-            string ret;
-
-            ret = sendCommand("FMVR????");
-            return ret;
+            return sendCommand("FMVR????");
         }
 
         /// <summary>
@@ -180,10 +169,9 @@ namespace BigPad2_LANUpdater {
             if (_port == 0) {
                 throw new Exception("Invalid port number");
             }
-            NetworkStream ns = null;
             client.NoDelay = true;
             client.Connect(_ipaddr, _port);
-            ns = client.GetStream();
+            NetworkStream ns = client.GetStream();
             byte[] buf = new byte[1024];
             ns.Read(buf, 0, buf.Length);
             // Decodes the whole 1024-byte buffer, including any trailing zero bytes; Contains
@@ -226,9 +214,7 @@ namespace BigPad2_LANUpdater {
         /// </summary>
         private string sendcommand(TcpClient client, string command) {
             string commandResult = "";
-            NetworkStream ns;
-
-            ns = client.GetStream();
+            NetworkStream ns = client.GetStream();
 
             byte[] buf = new byte[1024];
             // Drains whatever is left over from login, so it cannot be mistaken for this command's
@@ -237,8 +223,7 @@ namespace BigPad2_LANUpdater {
                 ns.Read(buf, 0, buf.Length);
             }
 
-            byte[] data = new byte[1024];
-            data = Encoding.GetEncoding("ASCII").GetBytes(command + "\r\n");
+            byte[] data = Encoding.GetEncoding("ASCII").GetBytes(command + "\r\n");
             ns.Write(data, 0, data.Length);
             Thread.Sleep(100);
             ns.ReadTimeout = 10000;
@@ -361,9 +346,7 @@ namespace BigPad2_LANUpdater {
 
         public byte[] getMyIpAddr() {
             byte[] retb = null;
-            IPHostEntry ipentry = new IPHostEntry();
-
-            ipentry = Dns.GetHostEntry(Dns.GetHostName());
+            IPHostEntry ipentry = Dns.GetHostEntry(Dns.GetHostName());
             foreach (IPAddress i_ip in ipentry.AddressList) {
                 if (i_ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) {
                     retb = i_ip.GetAddressBytes();

@@ -19,9 +19,8 @@ namespace BigPad2_LANUpdater
         {
             ipaddress = "192.168.150.2";
             manifestPath = "manifest.txt";
-            // The inner assignment is overwritten at once. The result is the executable's folder
-            // plus the fixed file name.
-            settingfilename = Path.GetDirectoryName(settingfilename = Assembly.GetExecutingAssembly().Location) + "\\BigPad2_LANUpdater.ini";
+            // The executable's folder plus the fixed file name.
+            settingfilename = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\BigPad2_LANUpdater.ini";
             telnetPort = 10008;
             searchAddress = "255.255.255.255";
         }

@@ -360,13 +360,12 @@ namespace CapTouchServiceTool
             var version=new SerialCommunication.GetVersion(ctrl);
             if (version.ctrl.openTarget())
             {
-                byte[] afeStatus=new byte[3];
                 // The &= form still runs every query after an earlier one fails. rt is true only
                 // if all three succeed.
                 rt =  version.GetDBEVersion();
                 rt &= version.GetM3Version();
                 rt &= version.GetAFEStatus();
-                afeStatus = version.GetAFENum();
+                byte[] afeStatus = version.GetAFENum();
                 // The target is closed before logging; the version fields are read from the object
                 // afterwards.
                 version.ctrl.closeTarget();

@@ -69,10 +69,10 @@ namespace SensorCheck
                             // Mode 0 keeps the sign; any other mode buckets by magnitude. Integer
                             // division truncates toward zero, so with Step 10, values -9 through 9
                             // all fall into bucket 0.
-                            index = (int)(data[x, y] / Step);
+                            index = data[x, y] / Step;
                             break;
                         default:
-                            index = (int)Math.Abs(data[x, y] / Step);
+                            index = Math.Abs(data[x, y] / Step);
                             break;
                     }
 

@@ -86,8 +86,7 @@ namespace SerialCommunication
 			OutputReport[7] = 0x00;
 			OutputReport[8] = trig;
 
-			bool ret = false;
-			ret = ctrl.OutputTarget(OutputReport);
+			bool ret = ctrl.OutputTarget(OutputReport);
 			if (!ret)
 			{
 				return false;
@@ -162,8 +161,7 @@ namespace SerialCommunication
 			OutputReport[10] = (byte)((FrameCnt>>8) & 0xFF); // Frame Cnt MSB
 			OutputReport[11] = Mode;
 
-			bool ret = false;
-			ret = ctrl.OutputTarget(OutputReport);
+			bool ret = ctrl.OutputTarget(OutputReport);
 			if (!ret)
 			{
 				return false;
@@ -358,7 +356,7 @@ namespace SerialCommunication
 					// Response 5, ID 1, Group 0x48, Offset 0
 					// DATA Offset
 					byte DataLen = (byte)(InputReport[5]-4);
-					uint DataOffset = (uint)(((uint)InputReport[7])|((uint)InputReport[8]<<8)|((uint)InputReport[9]<<16)|((uint)InputReport[10]<<24));
+					uint DataOffset = ((uint)InputReport[7])|((uint)InputReport[8]<<8)|((uint)InputReport[9]<<16)|((uint)InputReport[10]<<24);
 					// The panel numbers its data in 16-bit units starting at 8. DataOffset 20
 					// therefore lands at byte (20-8)*2 = 24 of DAT.
 					int IOffset = ((int)DataOffset - 8) * 2;

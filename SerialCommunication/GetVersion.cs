@@ -168,14 +168,14 @@ namespace SerialCommunication
 
             // In BCD mode (mode false) 0x01, 0x05 read as 1 and 5, giving "1.05"; in binary mode
             // the bytes are used as they are.
-            major = mode ? (int)data0 : BCD2Int(data0);
-            minor = mode ? (int)data1 : BCD2Int(data1);
+            major = mode ? data0 : BCD2Int(data0);
+            minor = mode ? data1 : BCD2Int(data1);
             if (mode == true)
             {
                 // Binary mode maps 1..26 to 'A'..'Z' (3 gives "C"); 0 or anything above 26 adds no
                 // letter.
                 if ((data2 > 0) && (data2 < 27))
-                    phabet = ((char)((byte)'A' + (data2-1))).ToString();
+                    phabet = ((char)('A' + (data2-1))).ToString();
                 else
                     phabet = "";
             }
@@ -184,7 +184,7 @@ namespace SerialCommunication
                 if(data2 == 0)
                     phabet = "";
                 else
-                    phabet = char.ConvertFromUtf32((int)data2);
+                    phabet = char.ConvertFromUtf32(data2);
             }
             // Minor is always padded to two digits, so major 2 and minor 3 give "2.03".
             return string.Format("{0}.{1:00}{2}", major, minor, phabet);
@@ -262,8 +262,7 @@ namespace SerialCommunication
             // is requested afterwards whatever the read returned. Neither state change is checked,
             // so a failed switch shows up only as a failed read.
             SetSystemState("SLEEP", false, 100);
-            bool result;
-            result = GetARMVersion();
+            bool result = GetARMVersion();
             DBEReadEnable = result;
             SetSystemState("ACTIVE", false, 100);
 
@@ -438,7 +437,7 @@ namespace SerialCommunication
 
             // Only data1 and data0 form the number, e.g. data1 = 0x01 and data0 = 0x2C give 300,
             // shown as "r0300"; data3 and data2 are only printed in hex when either is non-zero.
-            VerInt = ((int)data1 << 8) | data0;
+            VerInt = (data1 << 8) | data0;
             return string.Format(str_ret, VerInt,
                                         data3,
                                         data2);
@@ -448,7 +447,7 @@ namespace SerialCommunication
         {
             // Assembles four bytes with data3 as the most significant; data3 = 0xFF gives a
             // negative int, so all four bytes 0xFF yield -1.
-            return (((int)data3) << 24 | ((int)data2) << 16 | ((int)data1) << 8 | ((int)data0));
+            return (data3 << 24 | data2 << 16 | data1 << 8 | data0);
         }
 
         int BCD2Int(byte byteNum)
