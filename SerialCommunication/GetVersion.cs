@@ -591,8 +591,8 @@ namespace SerialCommunication
 
         bool isBigpad2()
         {
-            // Any product ID other than 0x969B counts as the three-AFE variant, including the
-            // 0x969B device that Main selects, for which this returns false.
+            // Any product ID other than 0x969B counts as the three-AFE variant; the 0x969B panel
+            // that Main selects has one AFE.
             if (ctrl.Target.Attr.ProductID != 0x969B)
             {
                 return true;
